@@ -1,5 +1,5 @@
 using Core.Firmware;
-using Core.Models.EcuEntitlements;
+using static Core.Models.EcuEntitlements;
 
 namespace Core.EcuConfiguration
 {

@@ -90,29 +90,6 @@ namespace Core.Hardware
         }
 
 
-        #region --- CRC32 Implementation ---
-        /// <summary>
-        /// Standard reflected CRC-32 (polynomial 0xEDB88320, initial and final XOR 0xFFFFFFFF), the
-        /// same as zlib's. The ASCII input "123456789" gives 0xCBF43926.
-        /// </summary>
-        private static uint CalculateCrc32(byte[] data)
-        {
-            uint crc = 0xFFFFFFFF;
-            foreach (byte b in data)
-            {
-                crc = crc ^ b;
-                for (int i = 0; i < 8; i++)
-                {
-                    if ((crc & 1) != 0)
-                        crc = (crc >> 1) ^ 0xEDB88320;
-                    else
-                        crc >>= 1;
-                }
-            }
-            return crc ^ 0xFFFFFFFF;
-        }
-        #endregion
-
         #region --- Serial Methods ---
         /// <summary>
         /// Sends one request and collects the reply until the validator accepts the bytes gathered
@@ -184,7 +161,7 @@ namespace Core.Hardware
         {
             byte[] lengthBytes = BitConverter.GetBytes((ushort)payloadBytes.Length);
             if (BitConverter.IsLittleEndian) Array.Reverse(lengthBytes);
-            byte[] crcBytes = BitConverter.GetBytes(CalculateCrc32(payloadBytes));
+            byte[] crcBytes = BitConverter.GetBytes(Crc32Util.Calculate(payloadBytes));
             if (BitConverter.IsLittleEndian) Array.Reverse(crcBytes);
 
             byte[] fullPacket = new byte[2 + payloadBytes.Length + 4];
@@ -218,7 +195,7 @@ namespace Core.Hardware
             byte[] crcBytes = rawResponse.Skip(2 + responseContentLength).Take(4).ToArray();
             if (BitConverter.IsLittleEndian) Array.Reverse(crcBytes);
             uint receivedCrc = BitConverter.ToUInt32(crcBytes, 0);
-            uint calculatedCrc = CalculateCrc32(payload);
+            uint calculatedCrc = Crc32Util.Calculate(payload);
             // A mismatch returns null like a short frame does, so the caller keeps reading until
             // its timeout. The warning can repeat once for each read.
             if (calculatedCrc != receivedCrc)

@@ -25,13 +25,13 @@ public static class EngineTypeCatalog
     public const int DefaultFrankensoValue = 0;
 
     /// <summary>
-    /// Built once from the ECU type catalog; models with ModelId None or no engine_type value are
+    /// Built once from the ECU type catalog; models with ModelId Unknown or no engine_type value are
     /// left out, so they count as unknown. ToDictionary throws if two catalog entries share a
     /// ModelId.
     /// </summary>
     private static readonly IReadOnlyDictionary<EcuModelId, EngineTypeDef> ByModel =
         EcuTypeCatalog.All
-            .Where(m => m.ModelId != EcuModelId.None && m.EngineTypeValue.HasValue)
+            .Where(m => m.ModelId != EcuModelId.Unknown && m.EngineTypeValue.HasValue)
             .ToDictionary(m => m.ModelId, m => new EngineTypeDef(m.EngineTypeValue!.Value, m.EngineTypeEnumName ?? "", m.ModelId));
 
     public readonly record struct EngineTypeDef(int Value, string EnumName, EcuModelId Model)

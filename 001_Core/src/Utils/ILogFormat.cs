@@ -20,3 +20,7 @@ public enum LogDecodeStatus
     NeedsKey,
     Failed,
 }
+
+public sealed record LogDecodeResult(LogDecodeStatus Status, IReadOnlyList<string> Lines);
+
+public sealed record LogDecodeContext(string FilePath, string? PrivateKeyPem = null);

@@ -1,5 +1,5 @@
-using Cyvivan.Core.Data;
-using Cyvivan.Core.Utils;
+using Core.Data;
+using Core.Utils;
 using Updater;
 using System;
 using System.Collections.Generic;
@@ -42,7 +42,7 @@ namespace Cyvivan.Updater {
             // Initialize with the specific logDir if provided
             AppLogger.Initialize("Cyvivan Updater", versionStr, configName, logDir);
             AppLogger.IsEnabled = true;
-            AppLogger.MinimumLevel = LogLevel.DEBUG;
+            AppLogger.MinimumLevel = LogLevel.Debug;
             AppLogger.Info("=== Cyvivan.Updater Process Started ===");
 
             try {
@@ -87,7 +87,7 @@ namespace Cyvivan.Updater {
                 using (var appMutex = new Mutex(false, mutexName)) {
                     AppLogger.Info($"Waiting for host process ({targetProcName}) to release mutex...");
                     var release = HostReleaseWaiter.Wait(id => appMutex.WaitOne(id), timeoutMs: 15000);
-                    if (release == HostReleaseWaiter.Result.Abandoned) {
+                    if (release == HostReleaseWaiter.Result.AbandonedTreatedAsReleased) {
                         AppLogger.Info("Host process exited while owning the mutex (abandoned) — treating as released.");
                     }
                     if (release == HostReleaseWaiter.Result.TimedOut) {
