@@ -1,25 +1,27 @@
-using System.IO;
 using Core.Data;
+using Core.Utils;
 
 namespace Tests.Core;
 
 public class TuneHeaderTests
 {
+    private static CyvivanTuneHeader Sample() => new()
+    {
+        FormatVersion = 2,
+        CalibrationDataSize = 4096,
+        CalibrationCrc32 = 0xDEADBEEF,
+        EcuFirmwareId = "Cyvivan_X3MG1_v1.2.9_2_a1b2c3d",
+        EcuSerialNumber = "MG1A000000000042",
+        TunerName = "Bench",
+        Timestamp = "2026-12-13T10:00:00Z",
+        IsCalibrationLocked = true,
+        LockPassword = 4321,
+    };
+
     [Fact]
     public void HeaderReadsBackAndAChangedByteIsRefused()
     {
-        var header = new CyvivanTuneHeader
-        {
-            FormatVersion = 2,
-            CalibrationDataSize = 4096,
-            CalibrationCrc32 = 0xDEADBEEF,
-            EcuFirmwareId = "Cyvivan_X3MG1_v1.2.9_2_a1b2c3d",
-            EcuSerialNumber = "MG1A000000000042",
-            TunerName = "Bench",
-            Timestamp = "2026-12-13T10:00:00Z",
-            IsCalibrationLocked = true,
-            LockPassword = 4321,
-        };
+        var header = Sample();
 
         byte[] block = header.SerializeToBlock();
         var read = CyvivanTuneHeader.DeserializeFromBlock(block);
@@ -34,5 +36,19 @@ public class TuneHeaderTests
         block[30] ^= 0x01;
         var error = Assert.Throws<InvalidDataException>(() => CyvivanTuneHeader.DeserializeFromBlock(block));
         Assert.Contains("CRC", error.Message);
+    }
+
+    [Fact]
+    public void WrongLengthAndWrongMagicAreRefused()
+    {
+        byte[] block = Sample().SerializeToBlock();
+        Assert.Throws<InvalidDataException>(() => CyvivanTuneHeader.DeserializeFromBlock(block[..255]));
+
+        // A foreign magic with a CRC that matches it passes the CRC check and fails on the magic.
+        "XXXX"u8.CopyTo(block);
+        Array.Clear(block, 16, 4);
+        BitConverter.TryWriteBytes(block.AsSpan(16, 4), Crc32Util.Calculate(block));
+        var error = Assert.Throws<InvalidDataException>(() => CyvivanTuneHeader.DeserializeFromBlock(block));
+        Assert.Contains("Magic", error.Message);
     }
 }

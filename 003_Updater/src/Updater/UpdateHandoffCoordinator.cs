@@ -46,7 +46,8 @@ namespace Updater
             {
                 FileName = installedLauncherPath,
                 Arguments = arguments,
-                Verb = "runas", // Elevation for saving files
+                // Elevation for saving files; other systems know no runas verb and refuse to start.
+                Verb = OperatingSystem.IsWindows() ? "runas" : "",
                 UseShellExecute = true,
                 WorkingDirectory = installDir
             });
