@@ -24,12 +24,6 @@ public sealed class EcuSerialTests : IDisposable
         _ecu.Dispose();
     }
 
-    private sealed class Reports : IProgress<int>
-    {
-        public List<int> Values { get; } = new();
-        public void Report(int value) => Values.Add(value);
-    }
-
     [Fact]
     public async Task ScanFindsTheEcuAndFollowsItIntoTheBootloaderAndBack()
     {

@@ -94,16 +94,19 @@ public class SecurityTests
         Assert.Equal(new[] { "plain line before any header", "--- [NEW SECURE SESSION UNLOCKED] ---", "ECU detected on COM5", "[CORRUPTED LINE]" }, output);
     }
 
+    /// <summary>An entitlement code as the store makes it, under the entitlement key and IV.</summary>
+    internal static string Code(string text)
+    {
+        using var aes = Aes.Create();
+        aes.Key = SecurityUtils.GetEntitlementKey();
+        return Convert.ToBase64String(aes.EncryptCbc(Encoding.UTF8.GetBytes(text), SecurityUtils.GetEntitlementIV()));
+    }
+
+    internal static string Response(string code) => $"{{\"code\":\"{code}\",\"entitlements\":[\"LC\",\"AFR\"]}}";
+
     [Fact]
     public void EntitlementCodeForTheRightSerialGivesPasswordAndFeatures()
     {
-        string Code(string text)
-        {
-            using var aes = Aes.Create();
-            aes.Key = SecurityUtils.GetEntitlementKey();
-            return Convert.ToBase64String(aes.EncryptCbc(Encoding.UTF8.GetBytes(text), SecurityUtils.GetEntitlementIV()));
-        }
-        string Response(string code) => $"{{\"code\":\"{code}\",\"entitlements\":[\"LC\",\"AFR\"]}}";
 
         var result = EntitlementService.ProcessEntitlementResponse(Response(Code("MG1A000000000042:7391")), "mg1a000000000042");
         Assert.True(result.Success);

@@ -34,23 +34,33 @@ namespace Core.Constants
         }
 
         /// <summary>
+        /// The environment variable CYVIVAN_SERVER_URL, when set (e.g. http://127.0.0.1:8080), replaces
+        /// the scheme and host of every URL built here; the path stays.
+        /// </summary>
+        private static string Origin(string url)
+        {
+            string? origin = Environment.GetEnvironmentVariable("CYVIVAN_SERVER_URL");
+            return string.IsNullOrEmpty(origin) ? url : origin.TrimEnd('/') + new Uri(url).AbsolutePath;
+        }
+
+        /// <summary>
         /// Plain concatenation with no separators, so each piece must carry its own slashes and
         /// dots.
         /// </summary>
-        public static string GetBaseApiUrl() => De(_pcol) + De(_base) + De(_tld) + De(_apiP);
+        public static string GetBaseApiUrl() => Origin(De(_pcol) + De(_base) + De(_tld) + De(_apiP));
 
         /// <summary>
         /// The update host is the _updt piece, then a literal dot, then the base and _tld pieces.
         /// </summary>
         public static string GetBaseUpdateUrl() =>
-            $"{De(_pcol)}{De(_updt)}.{De(_base)}{De(_tld)}/update/{UpdateDir}/";
+            Origin($"{De(_pcol)}{De(_updt)}.{De(_base)}{De(_tld)}/update/{UpdateDir}/");
 
         /// <summary>
         /// Same host as GetBaseUpdateUrl, but the locator file sits at the root, not under
         /// update/release/.
         /// </summary>
         public static string GetLocatorUrl() =>
-            $"{De(_pcol)}{De(_updt)}.{De(_base)}{De(_tld)}/{LocatorFile}";
+            Origin($"{De(_pcol)}{De(_updt)}.{De(_base)}{De(_tld)}/{LocatorFile}");
 
         /// <summary>
         /// Depends on GetBaseUpdateUrl ending in a slash before AppDirUrl is appended.

@@ -58,11 +58,13 @@ public partial class InternetConnectivityService : ObservableObject, IDisposable
         }
 
         // 2. Real-world check: Can we actually talk to the internet?
-        // We attempt to connect to Cloudflare's DNS server (1.1.1.1) on port 53.
+        // We attempt to connect to Cloudflare's DNS server (1.1.1.1) on port 53, or to the host:port
+        // that the environment variable CYVIVAN_CONNECTIVITY_PROBE names.
         try
         {
+            string[] probe = (Environment.GetEnvironmentVariable("CYVIVAN_CONNECTIVITY_PROBE") ?? "1.1.1.1:53").Split(':');
             using var tcpClient = new TcpClient();
-            var result = tcpClient.BeginConnect("1.1.1.1", 53, null, null);
+            var result = tcpClient.BeginConnect(probe[0], int.Parse(probe[1]), null, null);
             
             // Wait up to 2 seconds for a response. 
             // If the router is plugged in but there is no internet, this will fail.

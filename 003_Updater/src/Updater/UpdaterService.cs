@@ -259,6 +259,10 @@ public class UpdaterService : IUpdaterService
                 }
             }
 
+            // The updater program re-checks every staged file against this manifest before applying
+            // it; ApplyUpdateAndExit hands it on as UpdaterConfig's UpdateManifestPath.
+            File.WriteAllText(Path.Combine(_tempUpdateDir, "UpdateManifest.json"), JsonSerializer.Serialize(manifest));
+
             // Reports 100 even when every file was empty and the total was zero, in which case no
             // earlier report was made.
             progress?.Report(100);
