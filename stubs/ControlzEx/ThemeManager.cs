@@ -20,7 +20,7 @@ public class ThemeManager
         (Brush background, Brush foreground) = parts[0] switch
         {
             "Dark" => (Brushes.Black, Brushes.White),
-            "Light" => ((Brush)Brushes.White, (Brush)Brushes.Black),
+            "Light" => (Brushes.White, Brushes.Black),
             _ => throw new ArgumentException($"Unknown theme base in '{themeName}'.", nameof(themeName))
         };
 
