@@ -20,6 +20,8 @@ public sealed class StandInEcu : IDisposable
 
     private readonly string _identifier;
     private readonly List<byte> _input = new();
+    private readonly byte[] _outputChannels = new byte[160];
+    private bool _inBootloader;
     private ushort? _lockNumber;
     private int _master = -1;
     private int _slave = -1;
@@ -29,9 +31,8 @@ public sealed class StandInEcu : IDisposable
     public string Serial { get; private set; }
     /// <summary>Starts as a pattern whose first two bytes read as engine_type 0, an unprovisioned board.</summary>
     public byte[] Calibration { get; } = new byte[2500];
-    public byte[] OutputChannels { get; } = new byte[160];
-    public uint EntitlementBitmap { get; private set; }
-    public bool InBootloader { get; private set; }
+    /// <summary>The page-0 entitlement bitmap; it stays 0, since no purchase passes here.</summary>
+    public uint EntitlementBitmap { get; }
 
     public StandInEcu(string ecuType = "X3MG1", bool factoryFirmware = false)
     {
@@ -41,7 +42,7 @@ public sealed class StandInEcu : IDisposable
             : $"{EcuProtocolHandler.FIRMWARE_KEYWORD}_{type.TypeName}_v1.2.9_2_a1b2c3d";
         Serial = type.SerialNumberPrefix + "A000000000042";
         for (int i = 0; i < Calibration.Length; i++) Calibration[i] = (byte)(i * 31);
-        BinaryPrimitives.WriteUInt32LittleEndian(OutputChannels,
+        BinaryPrimitives.WriteUInt32LittleEndian(_outputChannels,
             (uint)(EcuStatusFlags.SdPresent | EcuStatusFlags.MainRelayOn | EcuStatusFlags.UsbConnected));
     }
 
@@ -97,7 +98,7 @@ public sealed class StandInEcu : IDisposable
         if (first is (byte)'S' or (byte)'X' or (byte)'Y')
         {
             _input.RemoveAt(0);
-            if (!InBootloader)
+            if (!_inBootloader)
                 Send(first switch
                 {
                     (byte)'S' => Encoding.ASCII.GetBytes(_identifier),
@@ -112,7 +113,7 @@ public sealed class StandInEcu : IDisposable
         if (probe == BootloaderProbe.Length)
         {
             _input.RemoveRange(0, probe);
-            if (InBootloader) Send(BootloaderAnswer);
+            if (_inBootloader) Send(BootloaderAnswer);
             return true;
         }
         if (probe == _input.Count || _input.Count < 2) return false;
@@ -139,7 +140,7 @@ public sealed class StandInEcu : IDisposable
     private byte[]? Answer(byte[] payload)
     {
         // The bootloader knows only the probe and the reboot back to the application.
-        if (InBootloader)
+        if (_inBootloader)
             return payload[0] == (byte)'E' && Encoding.ASCII.GetString(payload, 1, payload.Length - 1) == "reboot" ? Console("reboot") : null;
 
         int offset = payload.Length >= 5 ? BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(1)) : 0;
@@ -149,9 +150,9 @@ public sealed class StandInEcu : IDisposable
             case (byte)'R':
                 return offset + size > Calibration.Length ? new[] { OutOfRange } : [Ok, .. Calibration.AsSpan(offset, size)];
             case (byte)'O':
-                return offset >= OutputChannels.Length
+                return offset >= _outputChannels.Length
                     ? new[] { OutOfRange }
-                    : [Ok, .. OutputChannels.AsSpan(offset, Math.Min(size, OutputChannels.Length - offset))];
+                    : [Ok, .. _outputChannels.AsSpan(offset, Math.Min(size, _outputChannels.Length - offset))];
             case 0x43:
                 if (offset + size > Calibration.Length || payload.Length != 5 + size) return new[] { OutOfRange };
                 payload.AsSpan(5).CopyTo(Calibration.AsSpan(offset));
@@ -192,10 +193,10 @@ public sealed class StandInEcu : IDisposable
                 _lockNumber = null;
                 break;
             case ["reboot_openblt"]:
-                InBootloader = true;
+                _inBootloader = true;
                 break;
             case ["reboot"]:
-                InBootloader = false;
+                _inBootloader = false;
                 break;
             default:
                 return new[] { Refused };
