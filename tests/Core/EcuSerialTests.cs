@@ -29,7 +29,7 @@ public sealed class EcuSerialTests : IDisposable
     {
         var ecu = await EcuPortScanner.ScanSpecificPortAsync(_path);
         Assert.NotNull(ecu);
-        Assert.Equal((_path, "MG1A000000000042", "X3MG1", "v1.2.9"), (ecu.DetectedPort, ecu.SerialNumber, ecu.ParsedEcuType, ecu.FirmwareVersion));
+        Assert.Equal((_path, "MG1A000000000042", "X3MG1", "1.2.9"), (ecu.DetectedPort, ecu.SerialNumber, ecu.ParsedEcuType, ecu.FirmwareVersion));
         Assert.Equal(new byte[4], ecu.RawEntitlementHashPage0);
         Assert.Empty(ecu.EnabledEntitlements);
         Assert.Null(await EcuPortScanner.ScanForBootloaderOnPortAsync(_path));

@@ -48,7 +48,7 @@ public class EcuTypeTests
             "Cyvivan_X3MG1_v1.2.9_2_abc1234", X3mg1Bitmap, "Cyvivan_X3MG1_v1.2.9_2_abc1234");
 
         Assert.Equal("X3MG1", ecu.ParsedEcuType);
-        Assert.Equal("v1.2.9", ecu.FirmwareVersion);
+        Assert.Equal("1.2.9", ecu.FirmwareVersion);
         Assert.Equal(new[] { "Launch Control", "AFR on Dash" }, ecu.EnabledEntitlements);
         Assert.Equal("COM5 (USB) - MG1A000000000042", ecu.ToString());
         Assert.Equal("MG1A000000000042", EcuGroupingPolicy.KeyFor(ecu));
@@ -70,7 +70,7 @@ public class EcuTypeTests
         var factory = EcuDetectionResult.ForFactoryFirmware("COM8", ConnectionType.USB, "rusEFI v2024.05.01 f407");
         Assert.True(factory.IsFactoryFirmware);
         Assert.Null(factory.ParsedEcuType);
-        Assert.Equal("v2024.05.01", factory.FirmwareVersion);
+        Assert.Equal("2024.05.01", factory.FirmwareVersion);
         Assert.Empty(factory.EnabledEntitlements);
         Assert.Equal("COM8 (USB)", factory.ToString());
     }

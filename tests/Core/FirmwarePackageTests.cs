@@ -20,6 +20,10 @@ public class FirmwarePackageTests
         Assert.Equal((EcuModelId.ProR, new Version(1, 2, 9)), (unpacked.TargetEcuId, unpacked.FirmwareVersion));
         Assert.Equal((EcuModelId.ProR, new Version(1, 2, 9)), (header.TargetEcuId, header.FirmwareVersion));
         Assert.Empty(header.PayloadData);
+
+        // A two-part version has no build; it is stored as 0.
+        CyvivanFirmwarePackage.Pack(path, Payload, EcuModelId.X3MG1, "1.3");
+        Assert.Equal(new Version(1, 3, 0), CyvivanFirmwarePackage.ReadHeader(path).FirmwareVersion);
     }
 
     [Fact]

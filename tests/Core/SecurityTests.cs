@@ -46,6 +46,11 @@ public class SecurityTests
         Assert.False(PasswordHashGate.Verify("Bench2027", hash));
         Assert.False(PasswordHashGate.Verify("", hash));
         Assert.False(PasswordHashGate.Verify("Bench2026", ""));
+
+        // Salted: the same password hashes differently each time; an unsalted SHA-256 hex stored
+        // by earlier versions still verifies.
+        Assert.NotEqual(hash, PasswordHashGate.HashHex("Bench2026"));
+        Assert.True(PasswordHashGate.Verify("Bench2026", Convert.ToHexString(SHA256.HashData("Bench2026"u8))));
     }
 
     [Theory]

@@ -40,8 +40,8 @@ public class CyvivanFirmwarePackage
         {
             key = GetSecureKey();
 
-            // Any Version TryParse accepts passes, including two-part versions such as 1.2. Those
-            // carry Build as -1 into the header.
+            // Any Version TryParse accepts passes, including two-part versions such as 1.2. Their
+            // missing Build, -1 in Version, is stored as 0.
             if (!System.Version.TryParse(versionString, out var parsedVersion) || parsedVersion is null)
                 throw new ArgumentException($"Invalid firmware version '{versionString}'. Expected a numeric version like 1.2.3.", nameof(versionString));
 
@@ -61,7 +61,7 @@ public class CyvivanFirmwarePackage
                     TargetEcuId = (byte)ecuId,
                     Major = parsedVersion.Major,
                     Minor = parsedVersion.Minor,
-                    Build = parsedVersion.Build,
+                    Build = parsedVersion.Build < 0 ? 0 : parsedVersion.Build,
                     Revision = parsedVersion.Revision < 0 ? 0 : parsedVersion.Revision,
                     PayloadSize = rawFirmwareData.Length,
                     PayloadHash = SHA256.HashData(rawFirmwareData),
@@ -116,11 +116,11 @@ public class CyvivanFirmwarePackage
                 // the payload's hash against the hash of the original source bytes. A
                 // container that cannot be decrypted back to the exact source bytes
                 // should never leave this function.
-                var verify = Unpack(outputPath);
-                // Unpack already throws on a hash mismatch, so this mostly guards against a null
-                // payload. Failures from Unpack itself reach the catch below without deleting the
-                // file.
-                if (verify.PayloadData is null
+                // Unpack throws on a hash mismatch or an unreadable header (it logs why); that, like
+                // a null payload, fails the check below, which deletes the file.
+                CyvivanFirmwarePackage? verify = null;
+                try { verify = Unpack(outputPath); } catch (Exception) { }
+                if (verify?.PayloadData is null
                     || !SHA256.HashData(verify.PayloadData).SequenceEqual(headerObj.PayloadHash))
                 {
                     try { File.Delete(outputPath); } catch { /* best-effort */ }

@@ -186,7 +186,7 @@ namespace Core.Hardware
 
             // A non-blank identifier with no version token gives "Unknown", while a blank one
             // gives null. Callers see both.
-            return match.Success ? match.Value : "Unknown";
+            return match.Success ? match.Groups[1].Value : "Unknown";
         }
 
         private void ParseEntitlements(byte[] hashBytes, string ecuType)
