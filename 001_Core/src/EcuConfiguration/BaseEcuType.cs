@@ -14,7 +14,6 @@ namespace Core.EcuConfiguration;
 /// </summary>
 public abstract class BaseEcuType : EcuTypeDefinition
 {
-    // Novice explanation
     // These column names are the public contract with the Accounting spreadsheet.
     // Keep them in sync with EcuAssemblyData and the CSV importer/exporter.
     private const string SERIAL_NUMBER_STR = "Serial Number";

@@ -8,12 +8,11 @@ namespace Core.EcuConfiguration;
 /// <summary>
 /// Auto-discovered catalog of every <see cref="EcuTypeDefinition"/> shipped with
 /// the assembly. Any non-abstract subclass of BaseEcuType is picked up
-/// with zero registration code — drop a new file in EcuTypes/ and the rest of the
+/// with zero registration code — drop a new file in EcuConfiguration/ and the rest of the
 /// system (UI dropdowns, entitlement tables, firmware tooling) sees it immediately.
 /// </summary>
 public static class EcuTypeCatalog
 {
-    // Novice explanation
     // Reflection sweep over the executing assembly: enumerate concrete subclasses,
     // instantiate each (definitions are stateless singletons by convention), and
     // order by display name for stable UI/debug output. Cached once at type init —

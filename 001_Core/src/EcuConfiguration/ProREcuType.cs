@@ -6,10 +6,8 @@ namespace Core.EcuConfiguration;
 
 public class ProREcuType : BaseEcuType
 {
-    // Novice explanation
     // ProR uses the same 1024-byte chunk size as X3MG1.
 
-    // Novice explanation
     // Defining these properties tells the rest of the software whether a given variable
     // applies to ProR or X3MG1.
     public override string TypeName => "ProR";

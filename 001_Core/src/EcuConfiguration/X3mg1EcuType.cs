@@ -6,14 +6,12 @@ namespace Core.EcuConfiguration;
 
 public class X3mg1EcuType : BaseEcuType
 {
-    // Novice explanation
     // X3MG1 (Maverick X3) reads its calibration in 1024-byte chunks.
     // The base-type default already returns this value; declaring it explicitly
     // here keeps the per-ECU contract obvious from a single file and gives the
     // X3 a clean place to diverge if it ever needs its own chunk size.
     public override int ChunkSize => 1024;
 
-    // Novice explanation
     // Defining these properties tells the rest of the software whether a given variable 
     // applies to ProR or X3MG1.
     public override string TypeName => "X3MG1";

@@ -13,7 +13,7 @@ namespace Core.Firmware;
 /// </summary>
 public static class EcuModelRegistry
 {
-    // Auto-built from the EcuTypes/ catalog (see EcuConfiguration/EcuTypeRegistry.cs)
+    // Auto-built from the ECU type catalog (see EcuConfiguration/EcuTypeCatalog.cs)
     // so adding a new ECU family is just dropping in a .cs class, no central edit.
     // Anything catalog-registered but without a ModelId is skipped.
     private static readonly Dictionary<EcuModelId, string> _idToString = EcuTypeCatalog.All
