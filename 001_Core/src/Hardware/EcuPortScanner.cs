@@ -35,7 +35,9 @@ namespace Core.Hardware
         public static bool IsBootloaderResponse(byte[] buffer, int bytesRead)
         {
             // At least 8 bytes, starting with 08h followed by FFh.
-            return bytesRead >= 8 && buffer[0] == 0x08 && buffer[1] == 0xFF;
+            return bytesRead >= EcuProtocolHandler.BOOTLOADER_RESPONSE_EXPECTED_LENGTH
+                && buffer[0] == EcuProtocolHandler.BOOTLOADER_RESPONSE_EXPECTED_LENGTH
+                && buffer[1] == EcuProtocolHandler.BOOTLOADER_RESPONSE_LEADING_BYTE;
         }
     }
 
@@ -184,11 +186,11 @@ namespace Core.Hardware
         {
             return await Task.Run(() =>
             {
-                using var serialPort = new SerialPort(portName, 115200);
+                using var serialPort = new SerialPort(portName, EcuProtocolHandler.BAUD_RATE);
                 try
                 {
                     serialPort.ReadTimeout = 500;
-                    serialPort.WriteTimeout = 250;
+                    serialPort.WriteTimeout = EcuProtocolHandler.WRITE_TIMEOUT_MS;
                     serialPort.Open();
 
                     bool foundInBootloader = EcuProtocolHandler.IsEcuInBootloaderMode(serialPort);
@@ -219,10 +221,10 @@ namespace Core.Hardware
             {
                 try
                 {
-                    using var serialPort = new SerialPort(portInfo.PortName, 115200)
+                    using var serialPort = new SerialPort(portInfo.PortName, EcuProtocolHandler.BAUD_RATE)
                     {
-                        ReadTimeout = 100,
-                        WriteTimeout = 250
+                        ReadTimeout = EcuProtocolHandler.READ_TIMEOUT_MS,
+                        WriteTimeout = EcuProtocolHandler.WRITE_TIMEOUT_MS
                     };
 
                     serialPort.Open();
@@ -252,7 +254,7 @@ namespace Core.Hardware
 
                     // Application mode: ask for the identifier and classify the answer.
                     serialPort.DiscardInBuffer();
-                    serialPort.Write("S");
+                    serialPort.Write(EcuProtocolHandler.IDENTIFICATION_COMMAND_S);
                     Thread.Sleep(100);
 
                     if (serialPort.BytesToRead > 0)

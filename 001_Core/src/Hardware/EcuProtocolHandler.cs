@@ -327,7 +327,7 @@ namespace Core.Hardware
                 }
                 return responsePayload.Skip(1).ToArray();
             }
-            else if (responsePayload[0] == 0x84)
+            else if (responsePayload[0] == TS_RESPONSE_OUT_OF_RANGE)
             {
                 AppLogger.Error($"ECU OUT_OF_RANGE error requested offset {offset}, size {size}");
                 throw new InvalidOperationException("ECU OUT_OF_RANGE error.");
@@ -420,7 +420,7 @@ namespace Core.Hardware
             Buffer.BlockCopy(chunk, 0, payload, 1 + offsetAndSizeBytes.Length, chunk.Length);
 
             byte[] responsePayload = SendCraftedMessage(port, payload);
-            return responsePayload != null && responsePayload.Length > 0 && responsePayload[0] == 0x00;
+            return responsePayload != null && responsePayload.Length > 0 && responsePayload[0] == TS_RESPONSE_OK_BYTE;
         }
 
         /// <summary>
@@ -432,7 +432,7 @@ namespace Core.Hardware
             if (port == null) return false;
             byte[] payload = { TS_BURN_COMMAND };
             byte[] responsePayload = SendCraftedMessage(port, payload);
-            return responsePayload != null && responsePayload.Length > 0 && (responsePayload[0] == 0x00 || responsePayload[0] == TS_RESPONSE_BURN_OK);
+            return responsePayload != null && responsePayload.Length > 0 && (responsePayload[0] == TS_RESPONSE_OK_BYTE || responsePayload[0] == TS_RESPONSE_BURN_OK);
         }
 
         /// <summary>
@@ -452,7 +452,7 @@ namespace Core.Hardware
                 try
                 {
                     byte[] responsePayload = SendCraftedMessage(port, commandBytes);
-                    if (responsePayload is not null && responsePayload.Length > 0 && responsePayload[0] == 0x00)
+                    if (responsePayload is not null && responsePayload.Length > 0 && responsePayload[0] == TS_RESPONSE_OK_BYTE)
                     {
                         return true; // Lock confirmed
                     }
@@ -463,7 +463,7 @@ namespace Core.Hardware
                 if (attempt < 2) Thread.Sleep(500);
             }
 
-            AppLogger.Error($"Failed to lock calibration after {3} attempts.");
+            AppLogger.Error("Failed to lock calibration after 3 attempts.");
             return false;
         }
 
@@ -476,7 +476,7 @@ namespace Core.Hardware
             string commandString = $"unlock {password}";
             byte[] commandBytes = Encoding.ASCII.GetBytes(EXECUTE_COMMAND_PREFIX + commandString);
             byte[] responsePayload = SendCraftedMessage(port, commandBytes);
-            return responsePayload is not null && responsePayload.Length > 0 && responsePayload[0] == 0x00;
+            return responsePayload is not null && responsePayload.Length > 0 && responsePayload[0] == TS_RESPONSE_OK_BYTE;
         }
 
         #region New Entitlement Commands
@@ -490,7 +490,7 @@ namespace Core.Hardware
             if (port is null || !port.IsOpen) return null;
             byte[] payload = { TS_ENTITLEMENT_COMMAND_BYTE, ENTITLEMENT_CONTROL_CHECK_HASH, page };
             byte[] responsePayload = SendCraftedMessage(port, payload);
-            if (responsePayload is not null && responsePayload.Length >= 5 && responsePayload[0] == 0x00)
+            if (responsePayload is not null && responsePayload.Length >= 5 && responsePayload[0] == TS_RESPONSE_OK_BYTE)
                 return responsePayload.Skip(1).Take(4).ToArray();
             return null;
         }
@@ -509,7 +509,7 @@ namespace Core.Hardware
             Buffer.BlockCopy(passwordBytes, 0, payload, 2, passwordBytes.Length);
 
             byte[] responsePayload = SendCraftedMessage(port, payload);
-            if (responsePayload is not null && responsePayload.Length >= 2 && responsePayload[0] == 0x00)
+            if (responsePayload is not null && responsePayload.Length >= 2 && responsePayload[0] == TS_RESPONSE_OK_BYTE)
                 return (EntitlementStatus)responsePayload[1];
             return EntitlementStatus.CommunicationError;
         }
@@ -526,7 +526,7 @@ namespace Core.Hardware
             Buffer.BlockCopy(entitlementKey, 0, payload, 2, entitlementKey.Length);
 
             byte[] responsePayload = SendCraftedMessage(port, payload);
-            if (responsePayload is not null && responsePayload.Length >= 2 && responsePayload[0] == 0x00)
+            if (responsePayload is not null && responsePayload.Length >= 2 && responsePayload[0] == TS_RESPONSE_OK_BYTE)
                 return (EntitlementStatus)responsePayload[1];
             return EntitlementStatus.CommunicationError;
         }
@@ -602,7 +602,7 @@ namespace Core.Hardware
 
             // No validator is passed, so only the bytes in the first read are used. A reply split
             // across reads can therefore be cut short.
-            byte[]? response = WriteAndReadResponse(port, Encoding.ASCII.GetBytes("S"), DEFAULT_POLL_TIMEOUT_MS);
+            byte[]? response = WriteAndReadResponse(port, Encoding.ASCII.GetBytes(IDENTIFICATION_COMMAND_S), DEFAULT_POLL_TIMEOUT_MS);
             if (response is null) return "Unknown";
 
             // NUL padding and spaces are trimmed from both ends.
