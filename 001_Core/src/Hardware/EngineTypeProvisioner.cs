@@ -88,8 +88,8 @@ public static class EngineTypeCatalog
         return value switch
         {
             35 => "POLARIS (35) — Slingshot defaults, NOT an Cyvivan board default",
-            0 => "DEFAULT_FRANKENSO (0) — virgin/uninitialized; not compiled in for our boards (source of 6027)",
-            127 => "0x7F (127) — blank flash (engineType read as 0xFFFF); board is uninitialized",
+            DefaultFrankensoValue => "DEFAULT_FRANKENSO (0) — virgin/uninitialized; not compiled in for our boards (source of 6027)",
+            ReadValueMask => "0x7F (127) — blank flash (engineType read as 0xFFFF); board is uninitialized",
             _ => $"engine_type {value} — not a recognized Cyvivan board default",
         };
     }
@@ -234,7 +234,7 @@ public sealed class EngineTypeProvisioner
         string message = verified
             ? $"OK — ECU reports {readback.Description}, matches {model}."
             : $"MISMATCH — {model} should be {def} but ECU reports {readback.Description}. " +
-              (readback.Value == 0 || readback.Value == 127
+              (readback.Value == EngineTypeCatalog.DefaultFrankensoValue || readback.Value == EngineTypeCatalog.ReadValueMask
                   ? "Board looks uninitialized (virgin/blank config)."
                   : "Board is set to the WRONG engine type.");
 
