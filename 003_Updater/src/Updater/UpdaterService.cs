@@ -73,7 +73,7 @@ public class UpdaterService : IUpdaterService
     public UpdaterService(string productName)
     {
         _productName = productName;
-        _appManifestUrl = $"{UrlConstants.GetBaseUpdateUrl()}Uplink/{productName}/UpdateManifest.json";
+        _appManifestUrl = $"{UrlConstants.GetBaseUpdateUrl()}{UrlConstants.AppDirUrl}{productName}/UpdateManifest.json";
         // "Cyvivan Connect" gives the folder "CyvivanUpdate_Cyvivan_Connect" under the user's
         // temp path.
         string neutralName = $"CyvivanUpdate_{productName.Replace(" ", "_")}";
@@ -442,8 +442,8 @@ public class UpdaterService : IUpdaterService
                 }
 
                 // 2. Then Verify Hash
-                string actKey = FileHashUtil.GetSha256(tempDestination);
-                if (!actKey.Equals(instruction.Checksum, StringComparison.OrdinalIgnoreCase))
+                string actualHash = FileHashUtil.GetSha256(tempDestination);
+                if (!actualHash.Equals(instruction.Checksum, StringComparison.OrdinalIgnoreCase))
                 {
                     AppLogger.Info($"Hash Mismatch for {instruction.Path}. Deleting temp file.");
                     File.Delete(tempDestination);
