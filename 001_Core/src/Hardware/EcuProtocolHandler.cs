@@ -303,15 +303,15 @@ namespace Core.Hardware
         private static byte[]? ReadCalibrationChunk(ITransport? port, uint offset, uint size)
         {
             if (port is null) return null;
-            byte[] sizeBytes = new byte[4];
-            sizeBytes[0] = (byte)offset;
-            sizeBytes[1] = (byte)(offset >> 8);
-            sizeBytes[2] = (byte)size;
-            sizeBytes[3] = (byte)(size >> 8);
+            byte[] offsetAndSizeBytes = new byte[4];
+            offsetAndSizeBytes[0] = (byte)offset;
+            offsetAndSizeBytes[1] = (byte)(offset >> 8);
+            offsetAndSizeBytes[2] = (byte)size;
+            offsetAndSizeBytes[3] = (byte)(size >> 8);
 
-            byte[] payload = new byte[1 + sizeBytes.Length];
+            byte[] payload = new byte[1 + offsetAndSizeBytes.Length];
             payload[0] = 0x52; // 'R'
-            Buffer.BlockCopy(sizeBytes, 0, payload, 1, sizeBytes.Length);
+            Buffer.BlockCopy(offsetAndSizeBytes, 0, payload, 1, offsetAndSizeBytes.Length);
 
             byte[] responsePayload = SendCraftedMessage(port, payload);
 
