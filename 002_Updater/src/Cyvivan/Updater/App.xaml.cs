@@ -35,8 +35,8 @@ namespace Cyvivan.Updater {
                 if (Directory.Exists(potentialLogDir)) logDir = potentialLogDir;
             } else if (e.Args.Length > 0) {
                 // If only the config path was provided, fall back to its directory
-                string potentialHostPath = e.Args[0].Replace("\"", "");
-                if (File.Exists(potentialHostPath)) logDir = Path.GetDirectoryName(potentialHostPath);
+                string potentialConfigPath = e.Args[0].Replace("\"", "");
+                if (File.Exists(potentialConfigPath)) logDir = Path.GetDirectoryName(potentialConfigPath);
             }
 
             // Initialize with the specific logDir if provided
@@ -86,7 +86,7 @@ namespace Cyvivan.Updater {
                 var mutexName = @"Global\Cyvivan_" + targetProcName.Replace(" ", "_");
                 using (var appMutex = new Mutex(false, mutexName)) {
                     AppLogger.Info($"Waiting for host process ({targetProcName}) to release mutex...");
-                    var release = HostReleaseWaiter.Wait(id => appMutex.WaitOne(id), timeoutMs: 15000);
+                    var release = HostReleaseWaiter.Wait(timeout => appMutex.WaitOne(timeout), timeoutMs: 15000);
                     if (release == HostReleaseWaiter.Result.AbandonedTreatedAsReleased) {
                         AppLogger.Info("Host process exited while owning the mutex (abandoned) — treating as released.");
                     }
