@@ -479,7 +479,7 @@ namespace Core.Hardware
             return responsePayload is not null && responsePayload.Length > 0 && responsePayload[0] == TS_RESPONSE_OK_BYTE;
         }
 
-        #region New Entitlement Commands
+        #region --- Entitlement Commands ---
 
         /// <summary>
         /// The reply must be a 0x00 status followed by at least four bytes; only those four bytes
